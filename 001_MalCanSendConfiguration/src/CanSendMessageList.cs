@@ -1,0 +1,42 @@
+using CALVETIX.IPEmotion.Acquisition.MalApi;
+
+namespace CanSend
+{
+public class CanSendMessageList: IMalNodeExtension, ICheckCanConnectorConfiguration
+{
+    private IMalNode malNode = null;
+
+    #region Implementation of IMalNodeExtension
+
+    public void InitAfterUserCreate()
+    {
+    }
+
+    public void InitAfterLoad()
+    {
+        
+    }
+
+    public void CleanupBeforeUserDelete()
+    {
+    }
+
+    public IMalNode MalNode
+    {
+        get { return malNode; }
+        set { malNode = value; }
+    }
+
+    #endregion
+
+    //ICheckCanConnectorConfiguration
+    public void CheckCanConnectorConfiguration()
+    {
+        ICheckCanConnectorConfiguration canTestEx = malNode.ParentExtension as ICheckCanConnectorConfiguration;
+        if (canTestEx != null)
+        {
+            canTestEx.CheckCanConnectorConfiguration();
+        }
+    }//CheckCanConnectorConfiguration()
+}//CLASS CanSendMessageList
+}

@@ -1,0 +1,37 @@
+using System.Xml.Serialization;
+
+namespace CALVETIX.Export.CanDB
+{
+	public class MessageSourceTargetName
+	{
+		private CanDBCanNode node;
+
+		public MessageSourceTargetName() {}
+
+		public MessageSourceTargetName(CanDBCanNode node)
+		{
+			this.node = node;
+		}
+
+		[XmlIgnore]
+		public CanDBCanNode Node
+		{
+			get { return node; }
+			set { node = value; }
+		}
+
+		[XmlElement("Name")]
+		public string Name
+		{
+			get { return node.Name; }
+			set
+			{
+				if (node == null)
+				{
+					node = new CanDBCanNode(0, "CALVETIX");
+				}
+				node.Name = value;
+			}
+		}
+	}
+}
