@@ -25,6 +25,11 @@ namespace CALVETIX.Export.CanDB
 
 		#region Constructors and finalizers
 
+		static CanDBWriter()
+		{
+			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+		}
+
 		public CanDBWriter(Stream stream)
 			: base(stream, Encoding.GetEncoding(CODEPAGE_ANSI_LATIN_1)) { }
 
