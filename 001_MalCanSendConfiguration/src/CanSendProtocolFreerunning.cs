@@ -139,7 +139,7 @@ public class CanSendProtocolFreerunning : IMalNodeExtension, ICheckCanConnectorC
                 {
                     if (canSignal.Active)
                     {
-                        Range physRange = new Range(canSignal.DisplayMin, canSignal.DisplayMax);
+                        CALVETIX.Export.CanDB.Range physRange = new CALVETIX.Export.CanDB.Range(canSignal.DisplayMin, canSignal.DisplayMax);
 
                         // on standard modules, we want to export signed types as signed
                         bool sourceIsSigned = Tools.IsSigned(canSignal.DataType);
@@ -152,24 +152,24 @@ public class CanSendProtocolFreerunning : IMalNodeExtension, ICheckCanConnectorC
                             new CALVETIX.Export.CanDB.FactorOffsetScaling(canSignal.ScalingFactor,canSignal.ScalingOffset);
 
                         // DataFormat
-                        CALVETIX.Export.CanDB.ByteOrder byteOrder = CALVETIX.Export.CanDB.ByteOrder.ByteOrderIntel;
+                        CALVETIX.Export.CanDB.ByteOrder byteOrder = CALVETIX.Export.CanDB.ByteOrder.INTEL;
                         int startBit = Convert.ToInt32(canSignal.StartBit);
                         int bitCount = Convert.ToInt32(canSignal.BitCount);
                         switch(canSignal.ByteOrder)
                         {
                             case CALVETIX.Shared.Types.ByteOrder.ByteOrderIntel:
-                                byteOrder = CALVETIX.Export.CanDB.ByteOrder.ByteOrderIntel;
+                                byteOrder = CALVETIX.Export.CanDB.ByteOrder.INTEL;
                                 break;
                             case CALVETIX.Shared.Types.ByteOrder.ByteOrderMotorola:
-                                byteOrder = CALVETIX.Export.CanDB.ByteOrder.ByteOrderMotorola;
+                                byteOrder = CALVETIX.Export.CanDB.ByteOrder.MOTOROLA;
                                 startBit = CanMessageHelper.IntelToMotorolaStartbit(startBit, bitCount);
                                 break;
                             case CALVETIX.Shared.Types.ByteOrder.ByteOrderCockpit:
-                                byteOrder = CALVETIX.Export.CanDB.ByteOrder.ByteOrderMotorola;
+                                byteOrder = CALVETIX.Export.CanDB.ByteOrder.MOTOROLA;
                                 startBit = CanMessageHelper.IntelToMotorolaStartbit(startBit, bitCount);
                                 break;
                             default:
-                                byteOrder = CALVETIX.Export.CanDB.ByteOrder.ByteOrderIntel;
+                                byteOrder = CALVETIX.Export.CanDB.ByteOrder.INTEL;
                                 break;
                         }
                         

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 
 using CALVETIX.IPEmotion.Acquisition.MalApi;
 using CALVETIX.Export;
+using CanDB = CALVETIX.Export.CanDB;
 
 namespace CanSend
 {

@@ -470,19 +470,19 @@ namespace CanSend
         /// <returns>CAN export specific byteorder.</returns>
         internal static CALVETIX.Export.CanDB.ByteOrder ConvertByteOrderForCANdbExport(ByteOrder byteOrder)
         {
-            CALVETIX.Export.CanDB.ByteOrder exportByteOrder = CALVETIX.Export.CanDB.ByteOrder.BIG;
+            CALVETIX.Export.CanDB.ByteOrder exportByteOrder = CALVETIX.Export.CanDB.ByteOrder.INTEL;
 
             switch (byteOrder)
             {
                 case CALVETIX.Shared.Types.ByteOrder.BYTEORDER_INTEL:
-                        exportByteOrder = CALVETIX.Export.CanDB.ByteOrder.BIG;
+                        exportByteOrder = CALVETIX.Export.CanDB.ByteOrder.INTEL;
                         break;
                         case CALVETIX.Shared.Types.ByteOrder.BYTEORDER_BIGENDIAN:
                         case CALVETIX.Shared.Types.ByteOrder.BYTEORDER_BIGWORD:
-                        exportByteOrder = CALVETIX.Export.CanDB.ByteOrder.LITTLE;
+                        exportByteOrder = CALVETIX.Export.CanDB.ByteOrder.MOTOROLA;
                         break;
                     default:
-                        exportByteOrder = CALVETIX.Export.CanDB.ByteOrder.BIG;
+                        exportByteOrder = CALVETIX.Export.CanDB.ByteOrder.INTEL;
                         break;
             }
 
@@ -497,39 +497,39 @@ namespace CanSend
         /// <returns>CAN export specific data type to use.</returns>
         internal static CALVETIX.Export.CanDB.DataType ConvertDataTypeForCANdbExport(CALVETIX.Shared.Types.DataType dataType)
         {
-            CALVETIX.Export.CanDB.DataType exportDataType = CALVETIX.Export.CanDB.DataType.U16;
+            CALVETIX.Export.CanDB.DataType exportDataType = CALVETIX.Export.CanDB.DataType.UInt16;
 
             switch (dataType)
             {
                 case CALVETIX.Shared.Types.DataType.DATATYPE_SENSOR_INT8:
-                    exportDataType = CALVETIX.Export.CanDB.DataType.S8;
+                    exportDataType = CALVETIX.Export.CanDB.DataType.SInt8;
                     break;
                 case CALVETIX.Shared.Types.DataType.DATATYPE_SENSOR_UINT8:
-                    exportDataType = CALVETIX.Export.CanDB.DataType.U8;
+                    exportDataType = CALVETIX.Export.CanDB.DataType.UInt8;
                     break;
                 case CALVETIX.Shared.Types.DataType.DATATYPE_SENSOR_INT16:
-                    exportDataType = CALVETIX.Export.CanDB.DataType.S16;
+                    exportDataType = CALVETIX.Export.CanDB.DataType.SInt16;
                     break;
                 case CALVETIX.Shared.Types.DataType.DATATYPE_SENSOR_UINT16:
-                    exportDataType = CALVETIX.Export.CanDB.DataType.U16;
+                    exportDataType = CALVETIX.Export.CanDB.DataType.UInt16;
                     break;
                 case CALVETIX.Shared.Types.DataType.DATATYPE_SENSOR_INT32:
-                    exportDataType = CALVETIX.Export.CanDB.DataType.S32;
+                    exportDataType = CALVETIX.Export.CanDB.DataType.SInt32;
                     break;
                 case CALVETIX.Shared.Types.DataType.DATATYPE_SENSOR_UINT32:
-                    exportDataType = CALVETIX.Export.CanDB.DataType.U32;
+                    exportDataType = CALVETIX.Export.CanDB.DataType.UInt32;
                     break;
                 case CALVETIX.Shared.Types.DataType.DATATYPE_SENSOR_INT64:
-                    exportDataType = CALVETIX.Export.CanDB.DataType.S64;
+                    exportDataType = CALVETIX.Export.CanDB.DataType.SInt64;
                     break;
                 case CALVETIX.Shared.Types.DataType.DATATYPE_SENSOR_UINT64:
-                    exportDataType = CALVETIX.Export.CanDB.DataType.U64;
+                    exportDataType = CALVETIX.Export.CanDB.DataType.UInt64;
                     break;
                 case CALVETIX.Shared.Types.DataType.DATATYPE_SENSOR_FLOAT32:
-                    exportDataType = CALVETIX.Export.CanDB.DataType.REAL32;
+                    exportDataType = CALVETIX.Export.CanDB.DataType.Float32;
                     break;
                 case CALVETIX.Shared.Types.DataType.DATATYPE_SENSOR_FLOAT64:
-                    exportDataType = CALVETIX.Export.CanDB.DataType.REAL64;
+                    exportDataType = CALVETIX.Export.CanDB.DataType.Float64;
                     break;
             }
 
@@ -558,10 +558,10 @@ namespace CanSend
             bool retval = true;
             switch (dataType)
             {
-                case CALVETIX.Export.CanDB.DataType.U8:
-                case CALVETIX.Export.CanDB.DataType.U16:
-                case CALVETIX.Export.CanDB.DataType.U32:
-                case CALVETIX.Export.CanDB.DataType.U64:
+                case CALVETIX.Export.CanDB.DataType.UInt8:
+                case CALVETIX.Export.CanDB.DataType.UInt16:
+                case CALVETIX.Export.CanDB.DataType.UInt32:
+                case CALVETIX.Export.CanDB.DataType.UInt64:
                     retval = false;
                     break;
             }
