@@ -797,7 +797,7 @@ namespace CanSend
             }
 
             // 同じコネクターに所属するメッセージが使用している ID のリストを取得
-            usedCanIdsList = GetUsedCanIdsOnConnector(null);
+            usedCanIdsList = GetUsedCanIdsOnConnector(this);
 
             if ((usedCanIdsList.Count > 0) && (usedCanIdsList.Contains(defaultCanId)))
             {
@@ -859,8 +859,8 @@ namespace CanSend
                             while (i > 0 && usedCanIdsList[i - 1] == usedCanIdsList[i] - 1)
                             {
                                 i--;
-                                defaultCanId = usedCanIdsList[i] - 1;
                             }
+                            defaultCanId = usedCanIdsList[i] - 1;
 
                             if ((defaultCanId == 0) || (Tools.IsExtendedId(defaultCanId) != Tools.IsExtendedId(targetId)))
                             {
