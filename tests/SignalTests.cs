@@ -95,6 +95,7 @@ namespace CanSend.Tests
             MalPacket tooWide = Signal(bad, "TooWide", DataType.DATATYPE_SENSOR_UINT8, 0, 12);
             MalPacket beyond = Signal(bad, "Beyond", DataType.DATATYPE_SENSOR_UINT8, 60, 8);
             MalPacket shortFloat = Signal(bad, "ShortFloat", DataType.DATATYPE_SENSOR_FLOAT32, 16, 16);
+            MalPacket longName = Signal(bad, new string('Ä', 17), DataType.DATATYPE_SENSOR_UINT8, 32, 8);
 
             tree.Check();
             Assert.Equal(StatusKind.Error, Kind(first, CanSendStandardPacket.STATUS_ERROR_BITMASK_CONFLICT));
@@ -102,6 +103,10 @@ namespace CanSend.Tests
             Assert.Equal(StatusKind.Error, Kind(tooWide, CanSendStandardPacket.STATUS_ERROR_CAN_BIT_COUNT_BIGGER_THAN_MAX));
             Assert.Equal(StatusKind.Error, Kind(beyond, CanSendStandardPacket.STATUS_ERROR_CAN_INCONSISTENT_DATA_RANGE));
             Assert.Equal(StatusKind.Error, Kind(shortFloat, CanSendStandardPacket.STATUS_ERROR_CAN_BIT_COUNT_FIX_FOR_FLOAT));
+            Assert.Equal(string.Format(Resources.CHANNEL_NAME_TOO_LONG, longName.Name, 32), longName.Status[CanSendStandardPacket.STATUS_ERROR_NAME_TOO_LONG].Text);
+            longName.Name = new string('Ä', 16);
+            Ext(longName).OnNameChanged(longName.Name);
+            Assert.Null(Kind(longName, CanSendStandardPacket.STATUS_ERROR_NAME_TOO_LONG));
 
             second.Active = false;
             Ext(second).OnActiveChanged(false);

@@ -871,6 +871,16 @@ namespace CanSend
         protected void VerifyName()
         {
             string errorMessage = String.Empty;
+
+            // A renamed node is verified without ClearStatus
+            this.MalNode.RemoveStatus(CanSendStandardPacket.STATUS_ERROR_NAME_TOO_LONG);
+
+            // Check the name length in UTF-8 bytes
+            if (!this.IsNameValid())
+            {
+                errorMessage = String.Format(Properties.Resources.CHANNEL_NAME_TOO_LONG, this.MalNode.Name, CHANNEL_NAME_UTF8_LENGTH_MAX_IN_BYTES);
+                this.MalNode.AddStatusError(CanSendStandardPacket.STATUS_ERROR_NAME_TOO_LONG, errorMessage);
+            }
         }
 
         /// <summary>
