@@ -63,8 +63,9 @@ namespace CanSend.Tests
 
             Signal(tree.Message("First", 0x100), "A", Types.DataType.DATATYPE_SENSOR_UINT8, 0, 8);
             string missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "CAN1.dbc");
-            Assert.Equal(string.Empty, tree.ConnectorExtension.ExportToCanDb(missing));
-            Assert.Equal(string.Format(Resources.CANDB_FILE_CREATION_FAILED, Resources.EXPORT_TYPE_CAN_DB, missing), tree.Connector.Status[0].Text);
+            string creationFailed = string.Format(Resources.CANDB_FILE_CREATION_FAILED, Resources.EXPORT_TYPE_CAN_DB, missing);
+            Assert.Equal(creationFailed, tree.ConnectorExtension.ExportToCanDb(missing));
+            Assert.Equal(creationFailed, tree.Connector.Status[0].Text);
 
             Signal(tree.Message("Second", 0x100), "B", Types.DataType.DATATYPE_SENSOR_UINT8, 0, 8);
             Assert.Equal(string.Format(Resources.CANDB_EXPORT_FAILED, Resources.EXPORT_TYPE_CAN_DB, "CAN1"), tree.ConnectorExtension.ExportToCanDb(file));

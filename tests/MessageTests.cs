@@ -15,6 +15,8 @@ namespace CanSend.Tests
             Tree tree = new Tree();
             MalNode standard = tree.Message("Standard", 0x100);
             MalMessageCanDb imported = tree.CanDbMessage("Imported", 0x100);
+            // A child of the connector that lists no CAN IDs is passed over.
+            tree.Connector.Add(new MalNode("Group"), new CanSendEcu());
 
             tree.Check();
             Assert.Equal(StatusKind.Error, Kind(standard, 1));

@@ -651,7 +651,7 @@ namespace CanSend
                 {
                     errorMessage = String.Format(Properties.Resources.ERROR_CAN_BIT_COUNT_BIGGER_THAN_MAX, maxBits);
                 }
-                else if (bitCount > 1)
+                else if (bitCount > 0)
                 {
                     bitMask = Tools.DetermineBitmaskFromCanSettings(canByteOrder, dlc, startBit, bitCount);
                     if (!IsBitMaskValid(bitMask))

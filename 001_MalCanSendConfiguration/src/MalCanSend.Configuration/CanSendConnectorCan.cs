@@ -155,7 +155,8 @@ namespace CanSend
                     catch (Exception)
                     {
                         // Error log, export file could not be created.
-                        malNode.AddStatusInformation(String.Format(CanSend.Configuration.Properties.Resources.CANDB_FILE_CREATION_FAILED, exportTypeLogText, fileName));
+                        result = String.Format(CanSend.Configuration.Properties.Resources.CANDB_FILE_CREATION_FAILED, exportTypeLogText, fileName);
+                        malNode.AddStatusInformation(result);
                     }
                     if (stream != null)
                     {
@@ -191,8 +192,10 @@ namespace CanSend
                         }
                         catch (Exception)
                         {
-                            // Error log, writing the export file failed.
-                            malNode.AddStatusInformation(String.Format(CanSend.Configuration.Properties.Resources.CANDB_WRITING_FILE_FAILED, exportTypeLogText, fileName));
+                            // Error log, writing the export file failed; the partial file is removed.
+                            result = String.Format(CanSend.Configuration.Properties.Resources.CANDB_WRITING_FILE_FAILED, exportTypeLogText, fileName);
+                            malNode.AddStatusInformation(result);
+                            File.Delete(fileName);
                         }
                     }
                 }
@@ -360,9 +363,9 @@ namespace CanSend
             childExtensionList = malNode.ChildExtensionList;
             if (childExtensionList != null)
             {
-                foreach (IGetUsedCanIds extension in childExtensionList)
+                foreach (IMalNodeExtension extension in childExtensionList)
                 {
-                    finder = extension;
+                    finder = extension as IGetUsedCanIds;
                     if (finder != null)
                     {
                         childNodeSearchResult = finder.GetUsedCanIds(objectToBeSkipped);
