@@ -22,7 +22,9 @@ namespace CanSend.Tests
         {
             Tree tree = new Tree();
             MalNode engine = tree.Message("Engine Data", 0x100);
-            Signal(engine, "Gear", Types.DataType.DATATYPE_SENSOR_UINT8, 0, 8);
+            // The message has no rate of its own: its signal's 100 Hz gives its cycle time.
+            engine.SampleRate = 0;
+            Signal(engine, "Gear", Types.DataType.DATATYPE_SENSOR_UINT8, 0, 8).SampleRate = 100;
             Signal(engine, "Torque", Types.DataType.DATATYPE_SENSOR_INT16, 8, 16);
             Signal(engine, "Speed", Types.DataType.DATATYPE_SENSOR_UINT16, 32, 16, Types.ByteOrder.Motorola);
             MalMessageCanDb mux = tree.CanDbMessage("Mux", 0x200);
@@ -52,6 +54,7 @@ namespace CanSend.Tests
             Assert.Contains(" SG_ Mode M: 0|8@1+ ", dbc);
             Assert.Contains(" SG_ SpeedA m1: 16|16@1+ ", dbc);
             Assert.Contains(" SG_ SpeedB m2: 16|16@1+ ", dbc);
+            Assert.Contains("BA_ \"GenMsgCycleTime\" BO_ 256 10;", dbc);
         }
 
         [Fact]
@@ -85,6 +88,7 @@ namespace CanSend.Tests
             Assert.Equal(new[] { "CAN Extended", "CAN Extended" }, messages.Select(m => m.Element("Frametype").Value));
             Assert.Equal(new[] { "Plain", "Mode", "SpeedA", "SpeedB" }, messages[1].Elements("Signal").Select(s => s.Element("Name").Value));
             Assert.Equal("M", messages[1].Elements("Signal").ElementAt(1).Element("MultiplexIndicator").Value);
+            Assert.Equal("10", messages[0].Elements("Attribute").Single(a => a.Attribute("Name").Value == "GenMsgCycleTime").Element("Value").Value);
         }
 
         [Fact]

@@ -193,7 +193,7 @@ namespace CALVETIX.Export.CanDB
 			for (var i = scaling.Count - 1; i >= 0; i--)
 			{
 				var x = scaling.Numbers[i];
-				Write(" {0} \"{1}\"", x, scaling.GetText(x));
+				Write(" {0} \"{1}\"", x, scaling.GetText(x).Replace('\"', '\''));
 			}
 
 			WriteLine(";");

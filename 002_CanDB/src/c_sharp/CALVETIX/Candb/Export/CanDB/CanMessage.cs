@@ -104,7 +104,7 @@ namespace CALVETIX.Export.CanDB
 				signals.Add(signal);
 				if (signal.SamplingRate > 0)
 				{
-					sampleRate = Math.Max(sampleRate, signal.SamplingRate);
+					SampleRate = Math.Max(sampleRate, signal.SamplingRate);
 				}
 				retVal = true;
 			}
@@ -125,7 +125,7 @@ namespace CALVETIX.Export.CanDB
 
 				if (signal.SamplingRate > 0)
 				{
-					sampleRate = signal.SamplingRate;
+					SampleRate = signal.SamplingRate;
 				}
 
 				bitsUsed += CanDbOutputHelpers.GetBitLength(signal.DataFormat.DataType);
@@ -147,6 +147,13 @@ namespace CALVETIX.Export.CanDB
 
 		private void UpdateAttributes()
 		{
+			// Without a rate the message gets no cycle time, as in the CANdb file.
+			if (SampleRate <= 0)
+			{
+				Attributes.RemoveAll((t) => t.Name.StartsWith("GenMsg"));
+				return;
+			}
+
 			int i = Attributes.FindIndex((t) => t.Name == "GenMsgSendType");
 			if (i >= 0)
 			{
