@@ -174,10 +174,10 @@ namespace CanSend
 			{
 				foreach( IMalNodeExtension extension in childExtensionList)
 				{
-					CanSystem protocolFreerunning = extension as CanSystem;
-					if (protocolFreerunning != null)
+					CanSystem canSystem = extension as CanSystem;
+					if (canSystem != null)
 					{
-                        protocolFreerunning.CheckConfiguration();
+                        canSystem.CheckConfiguration();
 					}
 				}
 			}

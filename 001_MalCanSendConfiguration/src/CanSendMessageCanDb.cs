@@ -140,10 +140,10 @@ public class CanSendMessageCanDb: IMalNodeExtension, ICheckConfiguration, ICanSe
     //ICheckCanConnectorConfiguration
     public void CheckCanConnectorConfiguration()
     {
-        ICheckCanConnectorConfiguration canTestEx = malNode.ParentExtension as ICheckCanConnectorConfiguration;
-        if (canTestEx != null)
+        ICheckCanConnectorConfiguration parentExtension = malNode.ParentExtension as ICheckCanConnectorConfiguration;
+        if (parentExtension != null)
         {
-            canTestEx.CheckCanConnectorConfiguration();
+            parentExtension.CheckCanConnectorConfiguration();
         }
     }//CheckCanConnectorConfiguration()
 }//CLASS CanSendMessageCanDb()

@@ -32,10 +32,10 @@ public class CanSendMessageList: IMalNodeExtension, ICheckCanConnectorConfigurat
     //ICheckCanConnectorConfiguration
     public void CheckCanConnectorConfiguration()
     {
-        ICheckCanConnectorConfiguration canTestEx = malNode.ParentExtension as ICheckCanConnectorConfiguration;
-        if (canTestEx != null)
+        ICheckCanConnectorConfiguration parentExtension = malNode.ParentExtension as ICheckCanConnectorConfiguration;
+        if (parentExtension != null)
         {
-            canTestEx.CheckCanConnectorConfiguration();
+            parentExtension.CheckCanConnectorConfiguration();
         }
     }//CheckCanConnectorConfiguration()
 }//CLASS CanSendMessageList

@@ -253,10 +253,10 @@ public class CanSendProtocolFreerunning : IMalNodeExtension, ICheckCanConnectorC
     //ICheckCanConnectorConfiguration
     public void CheckCanConnectorConfiguration()
     {
-        ICheckCanConnectorConfiguration canTestEx = malNode.ParentExtension as ICheckCanConnectorConfiguration;
-        if (canTestEx != null)
+        ICheckCanConnectorConfiguration parentExtension = malNode.ParentExtension as ICheckCanConnectorConfiguration;
+        if (parentExtension != null)
         {
-            canTestEx.CheckCanConnectorConfiguration();
+            parentExtension.CheckCanConnectorConfiguration();
         }
     }
 

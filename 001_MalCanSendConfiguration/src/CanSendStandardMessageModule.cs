@@ -51,8 +51,7 @@ namespace CanSend
             UInt32 canId = this.CanID;
 
             // 取得した CAN ID が既に使用されている場合は、使用可能な CAN ID に置き換える
-            UInt32 tempId = canId;
-            tempId = this.GetAvailableCanId(canId);
+            UInt32 tempId = this.GetAvailableCanId(canId);
             if (tempId != canId)
             {
                 this.CanID = tempId;

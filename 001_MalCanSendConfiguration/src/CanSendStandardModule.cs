@@ -65,12 +65,12 @@ public class CanSendStandardModule: IGenerateCanDbMessageList, IGetUsedCanIds, I
 
     public void CheckConfiguration()
     {
-        List<IMalNodeExtension> childNodeExtension = null;
+        List<IMalNodeExtension> childNodeExtensions = null;
         VerifyNodeConfiguration();
-        childNodeExtension = MalNode.ChildExtensionList;
-        foreach (IMalNodeExtension childNodes in childNodeExtension)
+        childNodeExtensions = MalNode.ChildExtensionList;
+        foreach (IMalNodeExtension childNodeExtension in childNodeExtensions)
         {
-            ICheckConfiguration childConfiguration = childNodes as ICheckConfiguration;
+            ICheckConfiguration childConfiguration = childNodeExtension as ICheckConfiguration;
             if (childConfiguration != null)
             {
                 childConfiguration.CheckConfiguration();
@@ -118,9 +118,9 @@ public class CanSendStandardModule: IGenerateCanDbMessageList, IGetUsedCanIds, I
         if (childNodeExtensions != null)
         {
             CanSendStandardMessageModule messageModule;
-            foreach (IMalNodeExtension childExtensions in childNodeExtensions)
+            foreach (IMalNodeExtension childExtension in childNodeExtensions)
             {
-                messageModule = childExtensions as CanSendStandardMessageModule;
+                messageModule = childExtension as CanSendStandardMessageModule;
                 if ((messageModule != null) && (messageModule != objectToBeSkipped))
                 {
                     if (messageModule.Active && messageModule.ParentActive)
@@ -146,9 +146,9 @@ public class CanSendStandardModule: IGenerateCanDbMessageList, IGetUsedCanIds, I
 
         if (childNodeExtensions != null)
         {
-            foreach (IMalNodeExtension childExtensions in childNodeExtensions)
+            foreach (IMalNodeExtension childExtension in childNodeExtensions)
             {
-                messageModule = childExtensions as CanSendStandardMessageModule;
+                messageModule = childExtension as CanSendStandardMessageModule;
                 if (messageModule != null)
                 {
                     if (messageModule.CanID == identifier)
@@ -166,10 +166,10 @@ public class CanSendStandardModule: IGenerateCanDbMessageList, IGetUsedCanIds, I
     //ICheckCanConnectorConfiguration
     public void CheckCanConnectorConfiguration()
     {
-        ICheckCanConnectorConfiguration canTestEx = malNode.ParentExtension as ICheckCanConnectorConfiguration;
-        if (canTestEx != null)
+        ICheckCanConnectorConfiguration parentExtension = malNode.ParentExtension as ICheckCanConnectorConfiguration;
+        if (parentExtension != null)
         {
-            canTestEx.CheckCanConnectorConfiguration();
+            parentExtension.CheckCanConnectorConfiguration();
         }
     }//CheckCanConnectorConfiguration()
 
@@ -179,16 +179,16 @@ public class CanSendStandardModule: IGenerateCanDbMessageList, IGetUsedCanIds, I
         List<ICanSendMessage> messageList = new List<ICanSendMessage>();
 
         List<IMalNodeExtension> childNodeExtensions = malNode.ChildExtensionList;
-        ICanSendMessage canSendMessageToBeSkipped = null;
+        ICanSendMessage canSendMessage = null;
 
         if (childNodeExtensions != null)
         {
-            foreach (IMalNodeExtension childExtensions in childNodeExtensions)
+            foreach (IMalNodeExtension childExtension in childNodeExtensions)
             {
-                canSendMessageToBeSkipped = childExtensions as ICanSendMessage;
-                if (canSendMessageToBeSkipped != null)
+                canSendMessage = childExtension as ICanSendMessage;
+                if (canSendMessage != null)
                 {
-                    messageList.Add(canSendMessageToBeSkipped);
+                    messageList.Add(canSendMessage);
                 }
             }//foreach childNodeExtensions
         }//if (childNodes != null)

@@ -76,10 +76,8 @@ namespace CanSend
         {
             get
             {
-                UInt64 BitMask = 0;
                 byte dlc = this.GetDlc();
-                BitMask = Tools.DetermineBitmaskFromCanSettings(this.CanByteOrder, dlc, this.CanStartBit, this.CanBitCount);
-                return BitMask;
+                return Tools.DetermineBitmaskFromCanSettings(this.CanByteOrder, dlc, this.CanStartBit, this.CanBitCount);
             }
         }
 
@@ -106,7 +104,7 @@ namespace CanSend
         {
             CanSendStandardMessageModule msg = this.MalNode.ParentExtension as CanSendStandardMessageModule;
             String logMessage = String.Empty;
-            UInt64 OccupiedMask = 0;
+            UInt64 occupiedMask = 0;
             byte dlc = this.GetDlc();
             byte dCount = Tools.CanDataBitCount(dlc);
             byte requiredCount = 1;
@@ -133,10 +131,10 @@ namespace CanSend
 			// otherwise - as e.g. when importing a channel node from a CAN database - keep the default.
             if (msg != null)
             {
-                OccupiedMask = msg.GetUsedBitMask(this);
+                occupiedMask = msg.GetUsedBitMask(this);
 
                 // Case A: We have a gap big enough for the desired count, limit nothing:
-                startIndex = Tools.GetIndexOfFirstGapWithMinimumLength(dlc, OccupiedMask, desiredCount);
+                startIndex = Tools.GetIndexOfFirstGapWithMinimumLength(dlc, occupiedMask, desiredCount);
                 if (startIndex < dCount)
                 {
                     maximumGap = desiredCount;
@@ -145,7 +143,7 @@ namespace CanSend
                 // Case B: We don't have a gap big enough for the desired count, limit the count to the biggest gap we can find:
                 else
                 {
-                    maximumGap = Tools.GetMaximumGapLength(dlc, OccupiedMask, out startIndex);
+                    maximumGap = Tools.GetMaximumGapLength(dlc, occupiedMask, out startIndex);
 
                     // Required bit count to hold the floating point number (if a float is hold) is missing (and no gap big enough), then reset:
                     if (maximumGap < requiredCount)
@@ -264,9 +262,7 @@ namespace CanSend
         {
             get
             {
-                UInt32 temp = 0;
-                temp = Convert.ToUInt32(this.malNode.GetParameter(CanSendStandardPacket.PARAMETER_CAN_BYTE_ORDER));
-                return (ByteOrder)temp;
+                return (ByteOrder)Convert.ToUInt32(this.malNode.GetParameter(CanSendStandardPacket.PARAMETER_CAN_BYTE_ORDER));
             }
 
             set
@@ -342,7 +338,7 @@ namespace CanSend
             DataType selectedType = (DataType)newValue;
             String logMessage = String.Empty;
 
-            double SensorBinaryMax = 0;
+            double sensorBinaryMax = 0;
 
             bool isFloat = false;
             ByteOrder canOrder = this.CanByteOrder; // ByteOrder of the signal
@@ -353,7 +349,7 @@ namespace CanSend
             byte newStartBit;                 // Adapted start bit of the signal
             byte newBitCount;                 // Adapted bit count of the signal
             byte gap;                         // Number of free (unused) bits available after startIndex
-            IMalPacket paket = this.MalNode as IMalPacket; // Used to adapt MAL params SensorMax, PhysicalMin, PhysicalMax
+            IMalPacket packet = this.MalNode as IMalPacket; // Used to adapt MAL params SensorMax, PhysicalMin, PhysicalMax
             byte startIndex;                  // startIndex of the signal (CanStartBit converted to byte order)
             byte count;                       // count of the signal (CanBitCount converted to byte order)
             byte desiredCount;                // Desired bit count of the signal
@@ -470,25 +466,25 @@ namespace CanSend
             switch (selectedType)
             {
                 case DataType.DATATYPE_SENSOR_UINT64:
-                    SensorBinaryMax = 18446744073709551615; // (double)UInt64.MaxValue;
+                    sensorBinaryMax = UInt64.MaxValue;
                     break;
                 case DataType.DATATYPE_SENSOR_INT64:
-                    SensorBinaryMax = 9223372036854775807; // (double)Int64.MaxValue
+                    sensorBinaryMax = Int64.MaxValue;
                     break;
                 case DataType.DATATYPE_SENSOR_FLOAT32:
-                    SensorBinaryMax = (double)float.MaxValue;
+                    sensorBinaryMax = float.MaxValue;
                     break;
                 case DataType.DATATYPE_SENSOR_FLOAT64:
-                    SensorBinaryMax = double.MaxValue;
+                    sensorBinaryMax = double.MaxValue;
                     break;
                 default:
-                    SensorBinaryMax = selectedType.BinaryMax();
+                    sensorBinaryMax = selectedType.BinaryMax();
                     break;
             }
 
-            paket.SensorMax = SensorBinaryMax;
-            paket.PhysicalMin = paket.SensorMin;
-            paket.PhysicalMax = paket.SensorMax;
+            packet.SensorMax = sensorBinaryMax;
+            packet.PhysicalMin = packet.SensorMin;
+            packet.PhysicalMax = packet.SensorMax;
 
             // Check the signals in the module to prevent overlapping with this change:
             CheckSignalsInMessage();
@@ -813,7 +809,7 @@ namespace CanSend
         public void SetErrorStatusForBitCountRange()
         {
             string errorMessage = String.Empty;
-            IMalPacket paket = this.MalNode as IMalPacket;
+            IMalPacket packet = this.MalNode as IMalPacket;
             DataType dataType = DataType.DATATYPE_NONE;
             byte startBit = this.CanStartBit;
             byte bitCount = this.CanBitCount;
@@ -822,9 +818,9 @@ namespace CanSend
             byte maxBits = 64; // Largest integer type is UInt64 (64 bit)
 
             // According to the data type longer intervals are allowed (like 32 bit if data type is UInt32 etc.)
-            if (paket != null)
+            if (packet != null)
             {
-                dataType = paket.DataType;      // Determine allowed range by the data type
+                dataType = packet.DataType;      // Determine allowed range by the data type
                 maxBits = (byte)dataType.GetDataSize();
                 maxBits *= 8;
                 isFloat = dataType.IsFloat();

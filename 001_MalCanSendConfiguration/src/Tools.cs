@@ -28,7 +28,7 @@ namespace CanSend
         /// <returns>True = extended ID (flag is set); False = standard ID (11 bit)</returns>
         internal static bool IsExtendedId(UInt32 canIdUnderTest)
         {
-            return ((canIdUnderTest & ExtendedCanIdFlag) != 0) ? true : false;
+            return (canIdUnderTest & ExtendedCanIdFlag) != 0;
         }
 
         /// <summary>
@@ -249,12 +249,12 @@ namespace CanSend
         /// </returns>
         internal static ulong DetermineBitmaskFromInterval(byte startIndex, byte count)
         {
-            UInt64 BitMask = 0;
-            UInt64 Bit = 1;
+            UInt64 bitMask = 0;
+            UInt64 bit = 1;
 
             if (startIndex < 64)
             {
-                Bit <<= startIndex;
+                bit <<= startIndex;
                 if (count > 64)
                 {
                     count = 64;
@@ -265,16 +265,16 @@ namespace CanSend
                     count = (byte)(64 - startIndex);
                 }
 
-                byte END = (byte)(startIndex + count);
-                while (startIndex < END)
+                byte end = (byte)(startIndex + count);
+                while (startIndex < end)
                 {
-                    BitMask |= Bit;
+                    bitMask |= bit;
                     ++startIndex;
-                    Bit <<= 1;
+                    bit <<= 1;
                 }
             }
 
-            return BitMask;
+            return bitMask;
         }
 
         /// <summary>
@@ -287,21 +287,21 @@ namespace CanSend
         /// <returns>A Bit Mask with the signal bits set.</returns>
         internal static UInt64 DetermineBitmaskFromCanSettings(ByteOrder byteOrder, byte dlc, byte startBit, byte bitCount)
         {
-            UInt64 BitMask = 0;
+            UInt64 bitMask = 0;
 
             if (byteOrder == ByteOrder.BYTEORDER_INTEL)
             {
                 byte startIndex;
                 byte count;
                 Tools.CanSettingsToInterval(byteOrder, dlc, startBit, bitCount, out startIndex, out count);
-                BitMask = Tools.DetermineBitmaskFromInterval(startIndex, count);
+                bitMask = Tools.DetermineBitmaskFromInterval(startIndex, count);
             }
             else
             {
-                BitMask = 0;
+                bitMask = 0;
             }
 
-            return BitMask;
+            return bitMask;
         }
 
         /// <summary>
@@ -315,8 +315,7 @@ namespace CanSend
         /// <param name="count">The bit count that corresponds to the image of the CAN message.</param>
         internal static void CanSettingsToInterval(ByteOrder byteOrder, byte dlc, byte startBit, byte bitCount, out byte startIndex, out byte count)
         {
-            ByteOrder order = byteOrder;
-            switch (order)
+            switch (byteOrder)
             {
                 case ByteOrder.BYTEORDER_INTEL:
                     startIndex = startBit;
@@ -340,8 +339,7 @@ namespace CanSend
         internal static void IntervalToCanSettings(ByteOrder byteOrder, byte dlc, byte startIndex, byte count, out byte startBit, out byte bitCount)
         {
             byte bits = Tools.CanDataBitCount(dlc);
-            ByteOrder order = byteOrder;
-            switch (order)
+            switch (byteOrder)
             {
                 case ByteOrder.BYTEORDER_INTEL:
                     // Do not start beyond the available bits
@@ -384,8 +382,8 @@ namespace CanSend
 
             if (!String.IsNullOrEmpty(stringUnderTest))
             {
-                byte[] UTF8NameBytes = System.Text.Encoding.UTF8.GetBytes(stringUnderTest);
-                if (UTF8NameBytes.Length <= (int)lengthMax)
+                byte[] utf8NameBytes = System.Text.Encoding.UTF8.GetBytes(stringUnderTest);
+                if (utf8NameBytes.Length <= lengthMax)
                 {
                     isStringValid = true;
                 }
