@@ -94,12 +94,12 @@ namespace CALVETIX.Export.CanDB
 
 		internal void Write(CanDBSignal signal, string networkName)
 		{
-			string SIGNAL_FORMAT = " SG_ {0} {10}: {1}|{2}@{3}{4} ({5},{6}) [{7}|{8}] " + "\"{9}\" " + networkName;
+			string signalFormat = " SG_ {0} {10}: {1}|{2}@{3}{4} ({5},{6}) [{7}|{8}] " + "\"{9}\" " + networkName;
 
-			var i = CultureInfo.InvariantCulture;
+			var culture = CultureInfo.InvariantCulture;
 
-			WriteLine(SIGNAL_FORMAT, signal.ShortName, signal.DataFormat.StartBit, signal.DataFormat.BitCount, (int)signal.ByteOrder, signal.Sign, signal.Scaling.Factor.ToString(i),
-				signal.Scaling.Offset.ToString(i), signal.Range.Min.ToString(i), signal.Range.Max.ToString(i), signal.Unit, signal.MultiplexData);
+			WriteLine(signalFormat, signal.ShortName, signal.DataFormat.StartBit, signal.DataFormat.BitCount, (int)signal.ByteOrder, signal.Sign, signal.Scaling.Factor.ToString(culture),
+				signal.Scaling.Offset.ToString(culture), signal.Range.Min.ToString(culture), signal.Range.Max.ToString(culture), signal.Unit, signal.MultiplexData);
 		}
 
 		internal void WriteComment(CanDBSignal signal, bool isExtended)
@@ -251,9 +251,9 @@ namespace CALVETIX.Export.CanDB
 				bool hasLongMessageNames = false;
 				bool hasLongNodeNames = false;
 
-				foreach (var i in canDb.Nodes)
+				foreach (var node in canDb.Nodes)
 				{
-					if (i.AdaptedName.Length > 32)
+					if (node.AdaptedName.Length > 32)
 					{
 						hasLongNodeNames = true;
 						if (hasLongSignalNames && hasLongMessageNames)
@@ -265,7 +265,7 @@ namespace CALVETIX.Export.CanDB
 					{
 						continue;
 					}
-					foreach (var message in i.TxCanMessageList)
+					foreach (var message in node.TxCanMessageList)
 					{
 						if (message.AdaptedName.Length > 32)
 						{
